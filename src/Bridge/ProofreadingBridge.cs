@@ -870,7 +870,7 @@ namespace ProofreadingApp.Bridge
                         {
                             foreach (var c in comments)
                             {
-                                string cat = c.Category != null ? (string)c.Category.ToString() : "回答用";
+                                string cat = c.category != null ? (string)c.category.ToString() : "回答用";
                                 if (categoryFilter == "回答用" && cat != "回答用") continue;
                                 filtered.Add(c);
                             }
@@ -880,7 +880,7 @@ namespace ProofreadingApp.Bridge
 
                         string approval = project?.ApprovalStatus == "承認済み" ? "承認済み" : (anno.ApprovalStatus ?? "未承認");
                         string header = "【確認状況: " + anno.ReviewStatus + " / 承認状況: " + approval + "】";
-                        string body = string.Join("\r\n", filtered.Select(c => "[" + (string)c.UserName + "] " + (string)c.Content));
+                        string body = string.Join("\r\n", filtered.Select(c => "[" + (string)c.userName + "] " + (string)c.content));
                         string contents = header + (body.Length > 0 ? "\r\n" + body : "");
                         square.Elements.SetString("/Contents", contents);
 
@@ -1343,11 +1343,11 @@ namespace ProofreadingApp.Bridge
             {
                 foreach (var c in comments) 
                 {
-                    string cat = c.Category != null ? (string)c.Category.ToString() : "回答用";
+                    string cat = c.category != null ? (string)c.category.ToString() : "回答用";
                     if (categoryFilter == "回答用" && cat != "回答用") continue;
 
                     string catMarker = (cat == "内部向け") ? "【内部】" : "";
-                    sb.AppendLine($"  - **{c.UserName}** {catMarker}({c.CreatedAt:MM/dd HH:mm}): {c.Content}");
+                    sb.AppendLine($"  - **{c.userName}** {catMarker}({c.createdAt:MM/dd HH:mm}): {c.content}");
                 }
             }
             sb.AppendLine();

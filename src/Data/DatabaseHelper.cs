@@ -169,6 +169,8 @@ namespace ProofreadingApp.Data
                         Version INTEGER DEFAULT 1,
                         UpdatedAt DATETIME
                     );
+                    CREATE TABLE IF NOT EXISTS Achievements (Id INTEGER PRIMARY KEY AUTOINCREMENT, Key TEXT UNIQUE NOT NULL, Title TEXT NOT NULL, Description TEXT, Icon TEXT, TargetValue INTEGER DEFAULT 1);
+                    CREATE TABLE IF NOT EXISTS UserAchievements (Id INTEGER PRIMARY KEY AUTOINCREMENT, UserId INTEGER, AchievementKey TEXT, CurrentValue INTEGER DEFAULT 0, IsUnlocked INTEGER DEFAULT 0, UnlockedAt DATETIME);
                 ";
                 using (var cmd = new SQLiteCommand(sql, conn)) { cmd.ExecuteNonQuery(); }
 
