@@ -1,16 +1,12 @@
+using ProofreadingApp.Data;
+
 namespace ProofreadingApp.Models
 {
-    public class Annotation
+    /// <summary>
+    /// DatabaseHelper's annotation data together with the project it belongs to.
+    /// </summary>
+    public class Annotation : DatabaseHelper.AnnotationData
     {
-        public int Id { get; set; }
         public int ProjectId { get; set; }
-        public int PageNumber { get; set; }
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Width { get; set; }
-        public double Height { get; set; }
-        public string ReviewStatus { get; set; }
-        public string ApprovalStatus { get; set; }
-        public int Revision { get; set; }
     }
 }

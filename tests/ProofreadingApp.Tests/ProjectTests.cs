@@ -98,7 +98,7 @@ namespace ProofreadingApp.Tests
             int id = db.CreateProject("表紙", "", "", "", "", null, null).Value;
             db.CreateAnnotation(id, 1, 1, 1, 1, 1, "確認済み", 1);
 
-            db.UpdateProjectStatus(id, "差し戻し", approver);
+            db.UpdateProjectStatus(id, "却下", approver);
             Assert.Equal("未承認", db.GetAllProjectAnnotations(id).Single().ApprovalStatus);
 
             var result = db.UpdateProjectStatus(id, "承認済み", approver);
