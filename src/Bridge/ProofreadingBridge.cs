@@ -565,8 +565,6 @@ namespace ProofreadingApp.Bridge
         {
             if (_currentUser != null)
             {
-                var result = _db.AddComment(annotationId, _currentUser.Id, content, category, imagePath);
-                
                 // Teams / Backlog Integration: Notify mentioned members
                 string backlogSpace = _db.GetSetting("BacklogSpaceUrl");
                 string backlogApiKey = _db.GetSetting("BacklogApiKey");
@@ -590,8 +588,8 @@ namespace ProofreadingApp.Bridge
                                     if (uid == _currentUser.Id) continue; // Do not notify self
                                     if (notifiedUids.Contains(uid)) continue; // Already notified
                                     
-                                    string preview = (content.Length > 30) ? content.Substring(0, 30) + "..." : content;
-                                    string cleanPreview = System.Text.RegularExpressions.Regex.Replace(preview, @"@\[uid:\d+:([^\]]+)\]", "@$1");
+                                    string cleanContent = System.Text.RegularExpressions.Regex.Replace(content, @"@\[uid:\d+:([^\]]+)\]", "@$1");
+                                    string cleanPreview = (cleanContent.Length > 30) ? cleanContent.Substring(0, 30) + "..." : cleanContent;
                                     string title = _currentUser.Name + "さんがあなたをメンションしました: " + cleanPreview;
                                     
                                     _db.CreateNotification(uid, _currentUser.Id, annoObj.ProjectId, annotationId, title, "mention");
@@ -664,8 +662,10 @@ namespace ProofreadingApp.Bridge
                     }
                 }
 
-                // Sync to Backlog if issue key and space exist
-                if (!string.IsNullOrEmpty(issueKey) && !string.IsNullOrEmpty(backlogSpace))
+                var result = _db.AddComment(annotationId, _currentUser.Id, content, category, imagePath);
+
+                // Sync to Backlog if enabled and issue key and space exist
+                if (_db.GetSetting("BacklogEnableCommentSync") == "1" && !string.IsNullOrEmpty(issueKey) && !string.IsNullOrEmpty(backlogSpace))
                 {
                     Task.Run(async () => {
                         try {
@@ -1820,9 +1820,9 @@ namespace ProofreadingApp.Bridge
                 ProjectKey = _db.GetSetting("BacklogProjectKey") ?? "",
                 IssueTypeId = _db.GetSetting("BacklogDefaultIssueTypeId") ?? "",
                 PriorityId = _db.GetSetting("BacklogDefaultPriorityId") ?? "",
-                EnableAutoIssue = _db.GetSetting("BacklogEnableAutoIssue") ?? "1",
-                EnableStatusSync = _db.GetSetting("BacklogEnableStatusSync") ?? "1",
-                EnableCommentSync = _db.GetSetting("BacklogEnableCommentSync") ?? "1"
+                EnableAutoIssue = _db.GetSetting("BacklogEnableAutoIssue") ?? "0",
+                EnableStatusSync = _db.GetSetting("BacklogEnableStatusSync") ?? "0",
+                EnableCommentSync = _db.GetSetting("BacklogEnableCommentSync") ?? "0"
             };
             return JsonConvert.SerializeObject(data);
         }

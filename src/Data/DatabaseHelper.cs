@@ -2118,6 +2118,14 @@ namespace ProofreadingApp.Data
                             cmd.ExecuteNonQuery();
                         }
 
+                        // スタンプを削除
+                        using (var cmd = new SQLiteCommand("DELETE FROM Stamps WHERE ProjectId = @pid AND Revision > @rev", conn))
+                        {
+                            cmd.Parameters.AddWithValue("@pid", projectId);
+                            cmd.Parameters.AddWithValue("@rev", targetRev);
+                            cmd.ExecuteNonQuery();
+                        }
+
                         // 履歴を削除
                         var sqlDelHist = "DELETE FROM ProjectHistory WHERE ProjectId = @pid AND Revision >= @rev";
                         using (var cmd = new SQLiteCommand(sqlDelHist, conn))
@@ -2222,9 +2230,10 @@ namespace ProofreadingApp.Data
                         new SQLiteCommand("DELETE FROM Projects", conn).ExecuteNonQuery();
                         new SQLiteCommand("DELETE FROM Notifications", conn).ExecuteNonQuery();
                         new SQLiteCommand("DELETE FROM UserAchievements", conn).ExecuteNonQuery();
+                        new SQLiteCommand("DELETE FROM Stamps", conn).ExecuteNonQuery();
                         
                         // IDリセット
-                        new SQLiteCommand("DELETE FROM sqlite_sequence WHERE name IN ('Projects', 'Annotations', 'Comments', 'ProjectHistory', 'Notifications')", conn).ExecuteNonQuery();
+                        new SQLiteCommand("DELETE FROM sqlite_sequence WHERE name IN ('Projects', 'Annotations', 'Comments', 'ProjectHistory', 'Notifications', 'Stamps')", conn).ExecuteNonQuery();
 
                         trans.Commit();
                     }

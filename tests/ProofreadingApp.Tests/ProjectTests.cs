@@ -68,6 +68,7 @@ namespace ProofreadingApp.Tests
             db.UpdateProjectRevision(id, 2, "Rev2/b.pdf");
             int dropped = db.CreateAnnotation(id, 1, 2, 2, 2, 2, "未確認", 2);
             db.AddComment(dropped, 1, "消える");
+            db.AddStamp(id, 1, 5, 5, "済", "user1", 2);
             int historyId = db.GetProjectHistory(id).Single().Id;
 
             db.RevertProjectRevision(id, historyId);
@@ -77,6 +78,7 @@ namespace ProofreadingApp.Tests
             Assert.Equal(new[] { kept }, db.GetAllProjectAnnotations(id).Select(a => a.Id));
             Assert.Equal("[]", db.GetCommentsJson(dropped));
             Assert.Empty(db.GetProjectHistory(id));
+            Assert.Empty(db.GetStampsByPage(id, 1, 2));
         }
 
         [Fact]

@@ -27,6 +27,7 @@ namespace ProofreadingApp.Tests
             db.AddComment(a, 1, "誤字");
             db.UpdateProjectRevision(id, 2, "Rev2/b.pdf");
             db.CreateNotification(2, 1, id, a, "通知", "mention");
+            db.AddStamp(id, 1, 5, 5, "済", "user1", 1);
 
             db.ClearAllProjectData();
 
@@ -38,6 +39,7 @@ namespace ProofreadingApp.Tests
             Assert.Equal(4, db.GetUsers().Count);
             Assert.Equal("http://127.0.0.1:1", db.GetSetting("BacklogSpaceUrl"));
             Assert.Equal(1, db.CreateProject("新規", "", "", "", "", null, null).Value);
+            Assert.Empty(db.GetStampsByPage(1, 1, 1));
         }
     }
 }
