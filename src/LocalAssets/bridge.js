@@ -8,6 +8,9 @@ async function call(name, ...args) {
   return result;
 }
 
+// A JS null reaches a C# string parameter as the text "null"; a missing trailing argument takes its C# default.
+const optional = value => value ? [value] : [];
+
 const $ = id => document.getElementById(id);
 const esc = s => String(s ?? '').replace(/[&<>"]/g, c => ({ '&': '&amp;', '<': '&lt;', '>': '&gt;', '"': '&quot;' }[c]));
 

@@ -52,7 +52,7 @@ namespace ProofreadingApp.Tests
             db.UpdatePresence(2, project);
             db.UpdatePresence(3, project + 1);
 
-            string localDb = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "L-Proof", "local_system.db");
+            string localDb = Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "local_system.db", SearchOption.AllDirectories).Single();
             using (var conn = new SQLiteConnection($"Data Source={localDb};Version=3;"))
             {
                 conn.Open();

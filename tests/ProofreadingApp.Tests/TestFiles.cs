@@ -24,7 +24,7 @@ namespace ProofreadingApp.Tests
 
         public static string NewFolder()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "lproof-test-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Path.GetTempPath(), "proofreading-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }
