@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Linq;
 using System.IO;
+using System.Security.Cryptography;
 using ProofreadingApp.Models;
 using Newtonsoft.Json;
 
@@ -45,6 +46,7 @@ namespace ProofreadingApp.Data
                     {
                         MigrateSharedDatabase();
                     }
+                    HashPlainPasswords();
                     try {
                         using (var conn = new SQLiteConnection(_connectionString)) {
                             conn.Open();
@@ -305,6 +307,14 @@ namespace ProofreadingApp.Data
                     )
                 ", conn)) { cmd.ExecuteNonQuery(); }
 
+                // Notifications migration
+                var notificationCols = GetTableColumns(conn, "Notifications");
+                if (!notificationCols.Contains("FromUserId")) { using (var cmd = new SQLiteCommand("ALTER TABLE Notifications ADD COLUMN FromUserId INTEGER", conn)) cmd.ExecuteNonQuery(); }
+                if (!notificationCols.Contains("ProjectId")) { using (var cmd = new SQLiteCommand("ALTER TABLE Notifications ADD COLUMN ProjectId INTEGER", conn)) cmd.ExecuteNonQuery(); }
+                if (!notificationCols.Contains("AnnotationId")) { using (var cmd = new SQLiteCommand("ALTER TABLE Notifications ADD COLUMN AnnotationId INTEGER", conn)) cmd.ExecuteNonQuery(); }
+                if (!notificationCols.Contains("Type")) { using (var cmd = new SQLiteCommand("ALTER TABLE Notifications ADD COLUMN Type TEXT", conn)) cmd.ExecuteNonQuery(); }
+                if (!notificationCols.Contains("IsRead")) { using (var cmd = new SQLiteCommand("ALTER TABLE Notifications ADD COLUMN IsRead INTEGER DEFAULT 0", conn)) cmd.ExecuteNonQuery(); }
+
                 // Stamps migration
                 var stampCols = GetTableColumns(conn, "Stamps");
                 if (!stampCols.Contains("Revision")) { using (var cmd = new SQLiteCommand("ALTER TABLE Stamps ADD COLUMN Revision INTEGER DEFAULT 1", conn)) cmd.ExecuteNonQuery(); }
@@ -375,15 +385,15 @@ namespace ProofreadingApp.Data
             using (var conn = new SQLiteConnection(_connectionString))
             {
                 conn.Open();
-                var sql = "SELECT * FROM Users WHERE (LoginId = @id OR Email = @id) AND Password = @pw";
+                var sql = "SELECT * FROM Users WHERE (LoginId = @id OR Email = @id)";
                 using (var cmd = new SQLiteCommand(sql, conn))
                 {
                     cmd.Parameters.AddWithValue("@id", loginId);
-                    cmd.Parameters.AddWithValue("@pw", password);
                     using (var reader = cmd.ExecuteReader())
                     {
-                        if (reader.Read())
+                        while (reader.Read())
                         {
+                            if (!VerifyPassword(password, reader["Password"]?.ToString())) continue;
                             return new User
                             {
                                 Id = Convert.ToInt32(reader["Id"]),
@@ -432,7 +442,7 @@ namespace ProofreadingApp.Data
                     cmd.Parameters.AddWithValue("@lid", finalLoginId);
                     cmd.Parameters.AddWithValue("@name", name);
                     cmd.Parameters.AddWithValue("@role", role);
-                    cmd.Parameters.AddWithValue("@pw", password);
+                    cmd.Parameters.AddWithValue("@pw", HashPassword(password));
                     cmd.Parameters.AddWithValue("@email", email);
                     cmd.ExecuteNonQuery();
                 }
@@ -448,10 +458,48 @@ namespace ProofreadingApp.Data
                 using (var cmd = new SQLiteCommand(sql, conn))
                 {
                     cmd.Parameters.AddWithValue("@id", id);
-                    cmd.Parameters.AddWithValue("@pw", newPassword);
+                    cmd.Parameters.AddWithValue("@pw", HashPassword(newPassword));
                     cmd.ExecuteNonQuery();
                 }
             }
+        }
+
+        // パスワードはソルト付き PBKDF2 (SHA-256) のハッシュとして保存する
+        private const int PasswordIterations = 10000;
+
+        private static string HashPassword(string password)
+        {
+            using (var kdf = new Rfc2898DeriveBytes(password ?? "", 16, PasswordIterations, HashAlgorithmName.SHA256))
+            {
+                return "PBKDF2$" + Convert.ToBase64String(kdf.Salt) + "$" + Convert.ToBase64String(kdf.GetBytes(32));
+            }
+        }
+
+        private static bool VerifyPassword(string password, string stored)
+        {
+            var parts = (stored ?? "").Split('$');
+            if (parts.Length != 3 || parts[0] != "PBKDF2") return false;
+            using (var kdf = new Rfc2898DeriveBytes(password ?? "", Convert.FromBase64String(parts[1]), PasswordIterations, HashAlgorithmName.SHA256))
+            {
+                byte[] expected = Convert.FromBase64String(parts[2]);
+                return kdf.GetBytes(expected.Length).SequenceEqual(expected);
+            }
+        }
+
+        // 平文のまま保存されているパスワード (初期ユーザーや旧DBのもの) をハッシュに置き換える
+        private void HashPlainPasswords()
+        {
+            var plain = new Dictionary<int, string>();
+            using (var conn = new SQLiteConnection(_connectionString))
+            {
+                conn.Open();
+                using (var cmd = new SQLiteCommand("SELECT Id, Password FROM Users WHERE Password IS NOT NULL AND Password NOT LIKE 'PBKDF2$%'", conn))
+                using (var reader = cmd.ExecuteReader())
+                {
+                    while (reader.Read()) plain[Convert.ToInt32(reader["Id"])] = reader["Password"].ToString();
+                }
+            }
+            foreach (var user in plain) UpdateUserPassword(user.Key, user.Value);
         }
 
         public void UpdateUser(int id, string name, string role, string email, string backlogUserId)
@@ -1192,6 +1240,14 @@ namespace ProofreadingApp.Data
                 conn.Open();
                 var sql = "DELETE FROM Projects WHERE Id = @id";
                 using (var cmd = new SQLiteCommand(sql, conn))
+                {
+                    cmd.Parameters.AddWithValue("@id", id);
+                    cmd.ExecuteNonQuery();
+                }
+
+                // 指摘のコメント、履歴、スタンプも削除
+                var relatedSql = "DELETE FROM Comments WHERE AnnotationId IN (SELECT Id FROM Annotations WHERE ProjectId = @id); DELETE FROM ProjectHistory WHERE ProjectId = @id; DELETE FROM Stamps WHERE ProjectId = @id";
+                using (var cmd = new SQLiteCommand(relatedSql, conn))
                 {
                     cmd.Parameters.AddWithValue("@id", id);
                     cmd.ExecuteNonQuery();
@@ -2224,16 +2280,16 @@ namespace ProofreadingApp.Data
                     try
                     {
                         // 依存関係の逆順で削除
-                        new SQLiteCommand("DELETE FROM Comments", conn).ExecuteNonQuery();
-                        new SQLiteCommand("DELETE FROM Annotations", conn).ExecuteNonQuery();
-                        new SQLiteCommand("DELETE FROM ProjectHistory", conn).ExecuteNonQuery();
-                        new SQLiteCommand("DELETE FROM Projects", conn).ExecuteNonQuery();
-                        new SQLiteCommand("DELETE FROM Notifications", conn).ExecuteNonQuery();
-                        new SQLiteCommand("DELETE FROM UserAchievements", conn).ExecuteNonQuery();
-                        new SQLiteCommand("DELETE FROM Stamps", conn).ExecuteNonQuery();
+                        using (var cmd = new SQLiteCommand("DELETE FROM Comments", conn)) cmd.ExecuteNonQuery();
+                        using (var cmd = new SQLiteCommand("DELETE FROM Annotations", conn)) cmd.ExecuteNonQuery();
+                        using (var cmd = new SQLiteCommand("DELETE FROM ProjectHistory", conn)) cmd.ExecuteNonQuery();
+                        using (var cmd = new SQLiteCommand("DELETE FROM Projects", conn)) cmd.ExecuteNonQuery();
+                        using (var cmd = new SQLiteCommand("DELETE FROM Notifications", conn)) cmd.ExecuteNonQuery();
+                        using (var cmd = new SQLiteCommand("DELETE FROM UserAchievements", conn)) cmd.ExecuteNonQuery();
+                        using (var cmd = new SQLiteCommand("DELETE FROM Stamps", conn)) cmd.ExecuteNonQuery();
                         
                         // IDリセット
-                        new SQLiteCommand("DELETE FROM sqlite_sequence WHERE name IN ('Projects', 'Annotations', 'Comments', 'ProjectHistory', 'Notifications', 'Stamps')", conn).ExecuteNonQuery();
+                        using (var cmd = new SQLiteCommand("DELETE FROM sqlite_sequence WHERE name IN ('Projects', 'Annotations', 'Comments', 'ProjectHistory', 'Notifications', 'Stamps')", conn)) cmd.ExecuteNonQuery();
 
                         trans.Commit();
                     }
@@ -2499,6 +2555,7 @@ namespace ProofreadingApp.Data
                                     if (info.LastWriteTime < DateTime.Now.AddHours(-24))
                                     {
                                         File.Delete(f);
+                                        ConflictFiles.Remove(f);
                                     }
                                 }
                                 catch { }

@@ -68,7 +68,7 @@ namespace ProofreadingApp.Tests
             var db = new DatabaseHelper(folder);
             db.InitializeAsync();
 
-            Assert.Equal(new[] { fresh, old }.OrderBy(f => f), db.ConflictFiles.OrderBy(f => f));
+            Assert.Equal(new[] { fresh }, db.ConflictFiles);
             Assert.True(File.Exists(fresh));
             Assert.False(File.Exists(old));
         }

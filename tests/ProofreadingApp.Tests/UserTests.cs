@@ -13,6 +13,8 @@ namespace ProofreadingApp.Tests
             Assert.Equal("システム管理者", db.Login("admin", "admin").Name);
             Assert.Equal("レビュー者", db.Login("reviewer1@example.com", "pass1").Role);
             Assert.Null(db.Login("admin", "wrong"));
+            // The seed users' passwords are stored hashed, not as given.
+            Assert.DoesNotContain(db.GetUsers(), u => u.Password == "admin" || u.Password == "pass1");
         }
 
         [Fact]
@@ -40,6 +42,7 @@ namespace ProofreadingApp.Tests
             Assert.Null(db.Login("PR001", "pw"));
             var user = db.Login("a2@example.com", "new");
             Assert.Equal(("校正者A改", "承認者", "backlog-7"), (user.Name, user.Role, user.BacklogUserId));
+            Assert.NotEqual("new", user.Password);
 
             db.DeleteUser(id);
             Assert.DoesNotContain(db.GetUsers(), u => u.Id == id);
