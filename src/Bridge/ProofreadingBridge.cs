@@ -500,6 +500,7 @@ namespace ProofreadingApp.Bridge
                                 {
                                     string relativePath = Path.Combine(projectSubDir, destFileName).Replace("\\", "/");
                                     _db.UpdateProjectPath(projectId, relativePath);
+                                    _db.UpdateProjectPageCount(projectId, _pdfService.GetPageCount(destPath));
                                     
                                     // Achievement: Web specialist
                                     if (_currentUser != null) {
@@ -1053,6 +1054,8 @@ namespace ProofreadingApp.Bridge
                         Log($"File for Project {projectId} was updated and moved to {dbPath}");
                     }
                 } catch (Exception ex) { Log("Advanced Path Update Failure: " + ex.Message); }
+                // 移動できなかった場合は元のパスを残す
+                if (dbPath == filePath) throw new Exception("ファイルの差し替えに失敗しました。");
             }
 
             _db.UpdateProjectPath(projectId, dbPath);
@@ -1932,6 +1935,7 @@ namespace ProofreadingApp.Bridge
                 _db.AddComment(annoId, _currentUser?.Id ?? 0, commentContent, "指摘事項");
                 count++;
             }
+            if (count > 0) RecalculateProjectStatus(projectId);
 
             // --- DEBUG DIAGNOSTIC VISUALIZATION ---
             if (firstResult != null)
