@@ -16,10 +16,12 @@ namespace ProofreadingApp.Services
             int width = bmpOld.Width;
             int height = bmpOld.Height;
             Bitmap res = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-            BitmapData dOld = bmpOld.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-            BitmapData dNew = bmpNew.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-            BitmapData dRes = res.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            BitmapData dOld = null, dNew = null, dRes = null;
+            bool done = false;
             try {
+                dOld = bmpOld.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                dNew = bmpNew.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                dRes = res.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                 // At 32bpp the stride is width*4 with no padding, so stepping by 4 visits every
                 // pixel. All three buffers have the same length because size and format match.
                 int byteCount = Math.Abs(dOld.Stride) * height;
@@ -67,11 +69,14 @@ namespace ProofreadingApp.Services
                     }
                 }
                 Marshal.Copy(bufRes, 0, dRes.Scan0, byteCount);
+                done = true;
             } finally {
-                // This runs even if a copy throws, so no bitmap stays locked.
-                bmpOld.UnlockBits(dOld); 
-                bmpNew.UnlockBits(dNew); 
-                res.UnlockBits(dRes);
+                // This runs even if a lock or a copy throws, so no bitmap stays locked and an
+                // unfinished result is disposed.
+                if (dOld != null) bmpOld.UnlockBits(dOld);
+                if (dNew != null) bmpNew.UnlockBits(dNew);
+                if (dRes != null) res.UnlockBits(dRes);
+                if (!done) res.Dispose();
             }
             return res;
         }
