@@ -77,7 +77,7 @@ namespace ProofreadingApp.Bridge
         public async Task InitializeDatabaseAsync()
         {
             await Task.Run(() => {
-                _db.InitializeAsync(); // Creates DB and tables
+                _db.Initialize(); // Creates DB and tables
             });
             
             _isInitialized = true;

@@ -33,7 +33,7 @@ namespace ProofreadingApp.Data
         }
 
                 // DB初期化
-                public void InitializeAsync()
+                public void Initialize()
                 {
                     CheckForConflictFiles();
                     // 共有DB (Delete)

@@ -26,7 +26,7 @@ namespace ProofreadingApp.Tests
             db.AddUser("", "校正者A", "起票者", "pw", "a@example.com");
 
             var again = new DatabaseHelper(folder);
-            again.InitializeAsync();
+            again.Initialize();
 
             Assert.Equal(5, again.GetUsers().Count);
             Assert.Equal(20, again.GetAchievements(1).Count);
@@ -46,7 +46,7 @@ namespace ProofreadingApp.Tests
             }
 
             var db = new DatabaseHelper(folder);
-            db.InitializeAsync();
+            db.Initialize();
             int id = db.CreateProject("旧DBの案件", "a.pdf", "依頼元", "2026-12-31", "", 1, null).Value;
 
             Assert.NotNull(db.Login("admin", "admin"));
@@ -66,7 +66,7 @@ namespace ProofreadingApp.Tests
             File.SetLastWriteTime(old, DateTime.Now.AddDays(-2));
 
             var db = new DatabaseHelper(folder);
-            db.InitializeAsync();
+            db.Initialize();
 
             Assert.Equal(new[] { fresh }, db.ConflictFiles);
             Assert.True(File.Exists(fresh));

@@ -36,7 +36,7 @@ namespace ProofreadingApp.Tests
         {
             sharedFolder = NewFolder();
             var db = new DatabaseHelper(sharedFolder);
-            db.InitializeAsync();
+            db.Initialize();
             return db;
         }
 
