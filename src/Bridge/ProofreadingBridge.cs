@@ -334,9 +334,9 @@ namespace ProofreadingApp.Bridge
                 if (project != null && !string.IsNullOrEmpty(project.FilePath))
                 {
                     // projects/4_test/Rev1/file.pdf のようなパスから projects/4_test を特定する
-                    string littlePath = project.FilePath.Replace("/", "\\");
-                    string fullRevDirPath = Path.Combine(_sharedFolderPath, littlePath); 
-                    string fullRevDir = Path.GetDirectoryName(fullRevDirPath); // Rev1
+                    string relativePath = project.FilePath.Replace("/", "\\");
+                    string fullFilePath = Path.Combine(_sharedFolderPath, relativePath); 
+                    string fullRevDir = Path.GetDirectoryName(fullFilePath); // Rev1
                     string fullPrjDir = Path.GetDirectoryName(fullRevDir); // projects/4_test
 
                     if (Directory.Exists(fullPrjDir))
@@ -1186,9 +1186,9 @@ namespace ProofreadingApp.Bridge
                 var project = _db.GetProject(projectId);
                 if (project == null || string.IsNullOrEmpty(project.FilePath)) return;
 
-                string littlePath = project.FilePath.Replace("/", "\\");
-                string fullRevDirPath = Path.Combine(_sharedFolderPath, littlePath);
-                string fullRevDir = Path.GetDirectoryName(fullRevDirPath); // Rev1
+                string relativePath = project.FilePath.Replace("/", "\\");
+                string fullFilePath = Path.Combine(_sharedFolderPath, relativePath);
+                string fullRevDir = Path.GetDirectoryName(fullFilePath); // Rev1
                 string fullPrjDir = Path.GetDirectoryName(fullRevDir); // projects/4_test
 
                 // We want to open the project folder, so fullPrjDir
@@ -1476,8 +1476,8 @@ namespace ProofreadingApp.Bridge
                     return JsonConvert.SerializeObject(finalResult);
                 }
 
-                string littlePath = project.FilePath.Replace("/", "\\");
-                string fullDocPath = Path.Combine(_sharedFolderPath, littlePath);
+                string relativePath = project.FilePath.Replace("/", "\\");
+                string fullDocPath = Path.Combine(_sharedFolderPath, relativePath);
                 string dirPath = Path.GetDirectoryName(fullDocPath);
                 
                 if (!Directory.Exists(dirPath)) Directory.CreateDirectory(dirPath);
@@ -1655,8 +1655,8 @@ namespace ProofreadingApp.Bridge
                 if (all.Count > 0)
                 {
                     // Use ReviewStatus (校正者側) to determine completion state
-                    bool allConfirmed = all.Any(a => a.ReviewStatus != "確認済み");
-                    newStatus = allConfirmed ? "レビュー中" : "完了";
+                    bool anyUnconfirmed = all.Any(a => a.ReviewStatus != "確認済み");
+                    newStatus = anyUnconfirmed ? "レビュー中" : "完了";
                 }
                 
                 _db.UpdateProjectReviewStatus(projectId, newStatus);

@@ -177,8 +177,8 @@ namespace ProofreadingApp.Data
                 using (var cmd = new SQLiteCommand(sql, conn)) { cmd.ExecuteNonQuery(); }
 
                 // 初期データ投入 (admin を最初に作成)
-                var adminExists = "SELECT COUNT(*) FROM Users";
-                using (var cmd = new SQLiteCommand(adminExists, conn))
+                var userCountSql = "SELECT COUNT(*) FROM Users";
+                using (var cmd = new SQLiteCommand(userCountSql, conn))
                 {
                     if (Convert.ToInt32(cmd.ExecuteScalar()) == 0)
                     {
