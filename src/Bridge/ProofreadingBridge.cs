@@ -871,7 +871,7 @@ namespace ProofreadingApp.Bridge
                         {
                             foreach (var c in comments)
                             {
-                                string cat = c.category != null ? (string)c.category.ToString() : "回答用";
+                                string cat = c.category != null ? c.category.ToString() : "回答用";
                                 if (categoryFilter == "回答用" && cat != "回答用") continue;
                                 filtered.Add(c);
                             }
@@ -1346,7 +1346,7 @@ namespace ProofreadingApp.Bridge
             {
                 foreach (var c in comments) 
                 {
-                    string cat = c.category != null ? (string)c.category.ToString() : "回答用";
+                    string cat = c.category != null ? c.category.ToString() : "回答用";
                     if (categoryFilter == "回答用" && cat != "回答用") continue;
 
                     string catMarker = (cat == "内部向け") ? "【内部】" : "";

@@ -1423,16 +1423,14 @@ namespace ProofreadingApp.Data
 
         private bool IsNightTime()
         {
-            var now = DateTime.Now;
-            int hour = now.Hour;
+            int hour = DateTime.Now.Hour;
             // 17:00 - 03:00
             return (hour >= 17 || hour < 3);
         }
 
         private bool IsMorningTime()
         {
-            var now = DateTime.Now;
-            int hour = now.Hour;
+            int hour = DateTime.Now.Hour;
             // 06:00 - 09:00
             return (hour >= 6 && hour < 9);
         }
