@@ -256,7 +256,7 @@ namespace ProofreadingApp.Bridge
                     _db.UpdateProjectPageCount(projectId, _pdfService.GetPageCount(destPath));
                     Log($"Project {projectId} folders were initialized at {targetSubDir} with file {originalName}");
 
-                    // Feature: Auto-create Backlog Issue if enabled
+                    // Auto-create Backlog Issue if enabled
                     if (_db.GetSetting("BacklogEnableAutoIssue") == "1")
                     {
                         string backlogSpace = _db.GetSetting("BacklogSpaceUrl");
@@ -1384,7 +1384,7 @@ namespace ProofreadingApp.Bridge
                 });
             }
 
-            // Feature: Sync Project Approval Status to Backlog
+            // Sync Project Approval Status to Backlog
             if (status == "承認済み" && _db.GetSetting("BacklogEnableStatusSync") == "1") {
                 SyncProjectStatusToBacklog(projectId, "4");
             }
